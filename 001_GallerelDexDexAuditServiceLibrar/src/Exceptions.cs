@@ -20,12 +20,12 @@ namespace Gallerel.Dex.DexAudit.ServiceLibrary
     }
 
     [Serializable]
-    public class AgentRegistrationException : DexAuditException
+    public class AgentNotRegisteredException : DexAuditException
     {
-        public AgentRegistrationException() : base() { }
-        public AgentRegistrationException(string message) : base(message) { }
-        public AgentRegistrationException(string message, Exception inner) : base(message, inner) { }
-        protected AgentRegistrationException(SerializationInfo info, StreamingContext context) : base(info, context) { }
+        public AgentNotRegisteredException() : base() { }
+        public AgentNotRegisteredException(string message) : base(message) { }
+        public AgentNotRegisteredException(string message, Exception inner) : base(message, inner) { }
+        protected AgentNotRegisteredException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 
     /// <summary>
