@@ -121,12 +121,12 @@ namespace Stubs.SqlServer
                         return null;
                     case "GetAdminCommandScopeCoreAccounts":
                         return_value = new ResultSet("AccountName", "AccountNumber");
-                        foreach (var scope in _scopes(_accountScopes, p, (Boolean)p["@AccountEnabled"]))
+                        foreach (var scope in _forCommand(_accountScopes, (String)p["@CommandName"]).Where(scope => scope.Value == (Boolean)p["@AccountEnabled"]))
                             return_value.Add(_accountName(scope.Key.Item2), scope.Key.Item2);
                         return return_value;
                     case "GetAdminCommandScopeCoreDevices":
                         return_value = new ResultSet("DeviceName", "DeviceNumber");
-                        foreach (var scope in _scopes(_deviceScopes, p, (Boolean)p["@DeviceEnabled"]))
+                        foreach (var scope in _forCommand(_deviceScopes, (String)p["@CommandName"]).Where(scope => scope.Value == (Boolean)p["@DeviceEnabled"]))
                             return_value.Add(_deviceName(scope.Key.Item2), scope.Key.Item2);
                         return return_value;
 
@@ -144,12 +144,12 @@ namespace Stubs.SqlServer
                         return null;
                     case "GetAdminScheduleOverrideCoreAccounts":
                         return_value = new ResultSet("CoreAccount", "AccountName", "StartTime", "EndTime", "Frequency");
-                        foreach (var item in _overrides(_accountOverrides, p))
+                        foreach (var item in _forCommand(_accountOverrides, (String)p["@CommandName"]))
                             return_value.Add(item.Key.Item2, _accountName(item.Key.Item2), item.Value.StartTime, item.Value.EndTime, item.Value.Frequency);
                         return return_value;
                     case "GetAdminScheduleOverrideCoreDevices":
                         return_value = new ResultSet("CoreDevice", "DeviceName", "StartTime", "EndTime", "Frequency");
-                        foreach (var item in _overrides(_deviceOverrides, p))
+                        foreach (var item in _forCommand(_deviceOverrides, (String)p["@CommandName"]))
                             return_value.Add(item.Key.Item2, _deviceName(item.Key.Item2), item.Value.StartTime, item.Value.EndTime, item.Value.Frequency);
                         return return_value;
 
@@ -279,14 +279,12 @@ namespace Stubs.SqlServer
             return Tuple.Create((String)p["@CommandName"], (Int32)p[number]);
         }
 
-        private static IEnumerable<KeyValuePair<Tuple<String, Int32>, Boolean>> _scopes(Dictionary<Tuple<String, Int32>, Boolean> scopes, Dictionary<String, Object> p, Boolean enabled)
+        /// <summary>
+        /// The rows of a (command name, account or device number) table for one command, by number.
+        /// </summary>
+        private static List<KeyValuePair<Tuple<String, Int32>, T>> _forCommand<T>(Dictionary<Tuple<String, Int32>, T> table, String commandName)
         {
-            return scopes.Where(scope => scope.Key.Item1 == (String)p["@CommandName"] && scope.Value == enabled).OrderBy(scope => scope.Key.Item2).ToList();
-        }
-
-        private static IEnumerable<KeyValuePair<Tuple<String, Int32>, Schedule>> _overrides(Dictionary<Tuple<String, Int32>, Schedule> overrides, Dictionary<String, Object> p)
-        {
-            return overrides.Where(item => item.Key.Item1 == (String)p["@CommandName"]).OrderBy(item => item.Key.Item2).ToList();
+            return table.Where(item => item.Key.Item1 == commandName).OrderBy(item => item.Key.Item2).ToList();
         }
 
         private static void _removeScope(Dictionary<Tuple<String, Int32>, Boolean> scopes, Tuple<String, Int32> key, Boolean enabled)
@@ -298,8 +296,8 @@ namespace Stubs.SqlServer
 
         private static void _removeCommand<T>(Dictionary<Tuple<String, Int32>, T> table, String commandName)
         {
-            foreach (var key in table.Keys.Where(key => key.Item1 == commandName).ToList())
-                table.Remove(key);
+            foreach (var item in _forCommand(table, commandName))
+                table.Remove(item.Key);
         }
 
         private String _accountName(Int32 accountNumber)
