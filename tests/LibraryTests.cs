@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Management.Automation;
+using System.Threading.Tasks;
 using System.Web.UI.WebControls;
 using Gallerel.Dex.DexAudit.ServiceLibrary;
 using Gallerel.Dex.EmsProxy;
@@ -37,6 +39,8 @@ namespace Gallerel.Dex.Tests
         [InlineData("ab-host01.local", "host01")]
         [InlineData("host01", "host01")]
         [InlineData("ab-averyveryverylonghostname.local", "averyveryver")]
+        [InlineData("host01.my-domain.local", "host01")]
+        [InlineData("averyverylonghost-01.local", "01")]
         public void ToShortDeviceNameKeepsThePartBetweenDashAndDotUnderTheCap(String deviceName, String expected)
         {
             Assert.Equal(expected, deviceName.ToShortDeviceName());
@@ -64,6 +68,19 @@ namespace Gallerel.Dex.Tests
 
             Assert.Matches(@"^.+ UTC: agent checked in\r\n$", captured.ToString());
             Assert.Equal(captured.ToString(), File.ReadAllText(logFile));
+
+            // A folder where the log file should be: the file cannot be opened.
+            File.Delete(logFile);
+            Directory.CreateDirectory(logFile);
+            try
+            {
+                Task log = Task.Run(() => Logging.Log("agent checked in"));
+                Assert.Throws<AggregateException>(() => log.Wait(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                Directory.Delete(logFile);
+            }
         }
     }
 
@@ -73,6 +90,7 @@ namespace Gallerel.Dex.Tests
         public void RunUserScriptReturnsTheScriptsOutput()
         {
             EmsSession session = new EmsSession("localhost");
+            Assert.Throws<RuntimeException>(() => session.RunUserScript("throw 'no mailbox database'"));
 
             Assert.Equal(new[] { "2", "4", "6" }, session.RunUserScript("1..3 | % { $_ * 2 }").Select(line => line.ToString()));
         }

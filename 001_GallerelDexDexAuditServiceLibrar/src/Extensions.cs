@@ -46,9 +46,9 @@ namespace Gallerel.Dex.DexAudit.ServiceLibrary
             int maxLength = 15; // Our SAP inventory system cannot accept hostnames greater than 15 characters
 
             // Perform the short device name calculation (implementation is specific to the data center naming convention)
-            int beginIndex = deviceName.IndexOf('-') + 1;
+            int beginIndex = deviceName.Split('.')[0].IndexOf('-') + 1;
             // Example: "ab-host01.local" gives beginIndex 3 and length 6, producing "host01". With
-            // no '-', beginIndex is 0. With no '.' after the dash, the rest of the name is kept.
+            // no '-' before the first '.', beginIndex is 0. With no '.', the rest of the name is kept.
             int endIndex = deviceName.IndexOf('.') - beginIndex;
 
             endIndex = endIndex < 0 ? deviceName.Length - beginIndex : endIndex;
@@ -56,9 +56,10 @@ namespace Gallerel.Dex.DexAudit.ServiceLibrary
             String returnValue = deviceName.Substring(beginIndex, endIndex);
 
             // Perform adjustment, if necessary, to cause short device name to be less than or equal to maxLength
-            int adjustment = maxLength - beginIndex;
+            int adjustment = (beginIndex < maxLength) ? maxLength - beginIndex : maxLength;
 
-            // The cap is maxLength minus the prefix length, so with "ab-" it is 12.
+            // The cap is maxLength minus the prefix length, so with "ab-" it is 12. A prefix of
+            // maxLength characters or more leaves the cap at maxLength.
             if (returnValue.Length > adjustment)
                 returnValue = returnValue.Substring(0, adjustment);
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 
 namespace Gallerel.Dex.DexAudit.ServiceLibrary
 {
@@ -14,6 +15,7 @@ namespace Gallerel.Dex.DexAudit.ServiceLibrary
             Console.Write((suppressNewLine == true) ? message : message + "\r\n");
 
             Boolean loggingSuccessful = false;
+            Int32 attempts = 0;
 
             while (!loggingSuccessful)
             {
@@ -31,6 +33,11 @@ namespace Gallerel.Dex.DexAudit.ServiceLibrary
                     }
                     catch (Exception)
                     {
+                        // Another writer may hold the file for a moment: try again shortly, and
+                        // after ten tries give the error to the caller.
+                        if (++attempts == 10)
+                            throw;
+                        Thread.Sleep(100);
                     }
             }
         }

@@ -154,6 +154,13 @@ namespace Gallerel.Dex.DexAudit.ServiceLibrary
             {
                 this._connection.Close();
             }
+            catch (Exception)
+            {
+                // Any other error, such as a null StartTime or Frequency, still reaches the
+                // caller, but the shared connection is closed first.
+                this._connection.Close();
+                throw;
+            }
 
             return return_value;
         }

@@ -6,7 +6,7 @@ using System.Collections.ObjectModel;
 
 namespace Gallerel.Dex.EmsProxy
 {
-    public class EmsSession
+    public class EmsSession : IDisposable
     {
         /** The EMS is a Powershell interface sometimes warpped in custom DSLs.  Using the API in proxy form, here we store the connection. */
         private readonly PowerShell _ps;
@@ -31,7 +31,7 @@ namespace Gallerel.Dex.EmsProxy
                 throw snapException;
 
             _ps.AddScript(". $env:ExchangeInstallPath\\bin\\RemoteExchange.ps1");
-            _ps.AddScript("Connect-ExchangeServer -auto");
+            _ps.AddScript("Connect-ExchangeServer -ServerFqdn $args[0]").AddArgument(remoteHost);
             _ps.Invoke();
             _ps.Streams.ClearStreams();
             _ps.Commands.Clear();
@@ -40,6 +40,15 @@ namespace Gallerel.Dex.EmsProxy
         ~EmsSession()
         {
             _ps.Dispose();
+        }
+
+        /// <summary>
+        /// Frees the shell now rather than at finalization.
+        /// </summary>
+        public void Dispose()
+        {
+            _ps.Dispose();
+            GC.SuppressFinalize(this);
         }
 
         public Collection<PSObject> RunUserScript(String userScript)
@@ -54,6 +63,8 @@ namespace Gallerel.Dex.EmsProxy
             }
             catch (Exception)
             {
+                _ps.Streams.ClearStreams();
+                _ps.Commands.Clear();
                 throw;
             }
         }
