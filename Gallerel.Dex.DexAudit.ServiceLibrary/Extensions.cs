@@ -49,11 +49,11 @@ namespace Gallerel.Dex.DexAudit.ServiceLibrary
             int beginIndex = deviceName.Split('.')[0].IndexOf('-') + 1;
             // Example: "ab-host01.local" gives beginIndex 3 and length 6, producing "host01". With
             // no '-' before the first '.', beginIndex is 0. With no '.', the rest of the name is kept.
-            int endIndex = deviceName.IndexOf('.') - beginIndex;
+            int length = deviceName.IndexOf('.') - beginIndex;
 
-            endIndex = endIndex < 0 ? deviceName.Length - beginIndex : endIndex;
+            length = length < 0 ? deviceName.Length - beginIndex : length;
 
-            String returnValue = deviceName.Substring(beginIndex, endIndex);
+            String returnValue = deviceName.Substring(beginIndex, length);
 
             // Perform adjustment, if necessary, to cause short device name to be less than or equal to maxLength
             int adjustment = (beginIndex < maxLength) ? maxLength - beginIndex : maxLength;
